@@ -1,0 +1,5 @@
+namespace Terminal.Sdk.Models;
+
+public class EmptyTaskPayload
+{
+}
