@@ -202,7 +202,7 @@ namespace Terminal.Sdk.Services
                        {
                            Attributes = GetUpdateAttributes(),
                        };
-            var url = $"{_settings.Server}/api/v1/terminals/{terminalId}/components/{componentName}/сonnect";
+            var url = $"{_settings.Server}/api/v1/terminals/{terminalId}/components/{componentName}/connect";
             using var client = new HttpClient();
             using var request = new HttpRequestMessage(HttpMethod.Put, url);
             using var content = new StringContent(JsonConvert.SerializeObject(body), Encoding.UTF8, "application/json");
