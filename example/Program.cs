@@ -1,7 +1,6 @@
 // Example component: connects to the terminal server, prints its config and answers echo tasks.
 using System;
 using System.Collections.Generic;
-using System.Threading;
 using System.Threading.Tasks;
 using Serilog;
 using Terminal.Sdk.Models;
@@ -37,19 +36,8 @@ namespace Example
             });
             await service.UpdateConfigAsync(new ExampleConfig { Greeting = "hello" });
 
-            var stop = new ManualResetEventSlim();
-            Console.CancelKeyPress += (_, e) =>
-            {
-                e.Cancel = true;
-                stop.Set();
-            };
             Console.WriteLine($"Terminal {settings.TerminalId}: press Enter or Ctrl+C to stop");
-            _ = Task.Run(() =>
-            {
-                Console.ReadLine();
-                stop.Set();
-            });
-            stop.Wait();
+            Console.ReadLine();
         }
 
         #endregion
