@@ -52,6 +52,7 @@ namespace Terminal.Sdk.Tests
             var received = new TaskCompletionSource<TestData>();
             _service.OnConfigUpdated<TestData>(config => received.TrySetResult(config));
 
+            Publish("not json");
             await _service.UpdateConfigAsync(new TestData { Text = "config" });
 
             Assert.Equal("config", (await received.Task.WaitAsync(Timeout)).Text);
@@ -93,6 +94,8 @@ namespace Terminal.Sdk.Tests
         {
             _service.OnTaskCreated<TestData>("fail", _ => throw new InvalidOperationException("broken"));
 
+            Publish("{\"method\":\"create_task\"}");
+            Publish($"{{\"method\":\"create_task\",\"data\":{{\"id\":\"{Guid.NewGuid()}\",\"method\":\"fail\",\"payload\":\"text\"}}}}");
             var taskId = await CreateTaskAsync("fail");
 
             Assert.True(await WaitUntilAsync(async () => (await GetTaskAsync(taskId))["status"]!.Value<int>() == 2));
@@ -106,6 +109,15 @@ namespace Terminal.Sdk.Tests
             using var response = await _client.PostAsync(url, new StringContent(body, Encoding.UTF8, "application/json"));
             response.EnsureSuccessStatusCode();
             return JObject.Parse(await response.Content.ReadAsStringAsync())["id"]!.ToObject<Guid>();
+        }
+
+        private void Publish(string message)
+        {
+            using var connection = new ConnectionFactory().CreateConnection();
+            using var channel = connection.CreateModel();
+            var queueName = $"{_settings.TerminalId}-{_settings.ComponentKey}";
+            channel.QueueDeclare(queueName, true, false, true, null);
+            channel.BasicPublish("", queueName, null, Encoding.UTF8.GetBytes(message));
         }
 
         private async Task<JObject> GetTaskAsync(Guid taskId)

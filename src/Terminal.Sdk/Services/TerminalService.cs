@@ -80,6 +80,7 @@ namespace Terminal.Sdk.Services
                 .AsObservable()
                 .Where(text => JsonConvert.DeserializeObject<TerminalMessage>(text)!.Method == "update_config")
                 .Select(text => JsonConvert.DeserializeObject<TerminalMessage<UpdateConfig<TConfig>>>(text)!.Data.Data)
+                .Retry()
                 .Subscribe(handler);
         }
 
@@ -98,6 +99,7 @@ namespace Terminal.Sdk.Services
                 .AsObservable()
                 .Where(text => JsonConvert.DeserializeObject<TerminalMessage>(text)!.Method == "create_task")
                 .Where(text => JsonConvert.DeserializeObject<TerminalMessage<TerminalTask>>(text)!.Data.Method == methodName)
+                .Retry()
                 .Subscribe(async text =>
                 {
                     var taskId = JsonConvert.DeserializeObject<TerminalMessage<TerminalTask>>(text)!.Data.Id;
@@ -114,14 +116,28 @@ namespace Terminal.Sdk.Services
                             catch (Exception e)
                             {
                                 _logger.Error(e, e.Message);
-                                await TaskCompleteAsync(taskId, TerminalTaskStatus.Failed, e);
+                                try
+                                {
+                                    await TaskCompleteAsync(taskId, TerminalTaskStatus.Failed, e);
+                                }
+                                catch (Exception reportError)
+                                {
+                                    _logger.Error(reportError, reportError.Message);
+                                }
                             }
                         });
                     }
                     catch(Exception e)
                     {
                         _logger.Error(e, e.Message);
-                        await TaskCompleteAsync(taskId, TerminalTaskStatus.Failed, e);
+                        try
+                        {
+                            await TaskCompleteAsync(taskId, TerminalTaskStatus.Failed, e);
+                        }
+                        catch (Exception reportError)
+                        {
+                            _logger.Error(reportError, reportError.Message);
+                        }
                     }
                 });
         }
