@@ -12,7 +12,6 @@ using RabbitMQ.Client.Events;
 using Serilog;
 using Terminal.Sdk.Interfaces;
 using Terminal.Sdk.Models;
-using RabbitMQModel = RabbitMQ.Client.IModel;
 
 namespace Terminal.Sdk.Services
 {
@@ -22,7 +21,7 @@ namespace Terminal.Sdk.Services
         private readonly TerminalSdkSettings _settings;
         private readonly Subject<string> _received;
         private IConnection _connection = null!;
-        private RabbitMQModel _channel = null!;
+        private IModel _channel = null!;
         private EventingBasicConsumer _consumer = null!;
 
         
