@@ -115,28 +115,14 @@ namespace Terminal.Sdk.Services
                             catch (Exception e)
                             {
                                 _logger.Error(e, e.Message);
-                                try
-                                {
-                                    await TaskCompleteAsync(taskId, TerminalTaskStatus.Failed, e);
-                                }
-                                catch (Exception reportError)
-                                {
-                                    _logger.Error(reportError, reportError.Message);
-                                }
+                                await TaskFailedAsync(taskId, e);
                             }
                         });
                     }
                     catch(Exception e)
                     {
                         _logger.Error(e, e.Message);
-                        try
-                        {
-                            await TaskCompleteAsync(taskId, TerminalTaskStatus.Failed, e);
-                        }
-                        catch (Exception reportError)
-                        {
-                            _logger.Error(reportError, reportError.Message);
-                        }
+                        await TaskFailedAsync(taskId, e);
                     }
                 });
         }
@@ -191,6 +177,23 @@ namespace Terminal.Sdk.Services
             using var response = await client.SendAsync(request);
             response.EnsureSuccessStatusCode();
             await response.Content.ReadAsStringAsync();
+        }
+
+        /// <summary>
+        /// Отмечает задачу как проваленную; ошибка самого отчёта только пишется в лог
+        /// </summary>
+        /// <param name="taskId">Идентификатор задачи</param>
+        /// <param name="error">Ошибка обработчика</param>
+        private async Task TaskFailedAsync(Guid taskId, Exception error)
+        {
+            try
+            {
+                await TaskCompleteAsync(taskId, TerminalTaskStatus.Failed, error);
+            }
+            catch (Exception e)
+            {
+                _logger.Error(e, e.Message);
+            }
         }
 
         private UpdateAttributeBody[] GetUpdateAttributes()
