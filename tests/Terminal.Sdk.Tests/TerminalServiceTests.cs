@@ -29,6 +29,8 @@ namespace Terminal.Sdk.Tests
                                                          };
         private readonly TerminalService _service;
 
+        private string QueueName => $"{_settings.TerminalId}-{_settings.ComponentKey}";
+
         public TerminalServiceTests()
         {
             _service = new TerminalService(new LoggerConfiguration().CreateLogger(), _settings);
@@ -41,9 +43,8 @@ namespace Terminal.Sdk.Tests
         {
             using var connection = new ConnectionFactory().CreateConnection();
             using var channel = connection.CreateModel();
-            var queueName = $"{_settings.TerminalId}-{_settings.ComponentKey}";
 
-            Assert.True(await WaitUntilAsync(() => Task.FromResult(channel.QueueDeclare(queueName, true, false, true, null).ConsumerCount == 1)));
+            Assert.True(await WaitUntilAsync(() => Task.FromResult(channel.QueueDeclare(QueueName, true, false, true, null).ConsumerCount == 1)));
         }
 
         [Fact]
@@ -115,9 +116,8 @@ namespace Terminal.Sdk.Tests
         {
             using var connection = new ConnectionFactory().CreateConnection();
             using var channel = connection.CreateModel();
-            var queueName = $"{_settings.TerminalId}-{_settings.ComponentKey}";
-            channel.QueueDeclare(queueName, true, false, true, null);
-            channel.BasicPublish("", queueName, null, Encoding.UTF8.GetBytes(message));
+            channel.QueueDeclare(QueueName, true, false, true, null);
+            channel.BasicPublish("", QueueName, null, Encoding.UTF8.GetBytes(message));
         }
 
         private async Task<JObject> GetTaskAsync(Guid taskId)
